@@ -71,6 +71,11 @@ public static class SessionTracker {
             }
         } catch { record["state"] = "unavailable"; record["updatedAt"] = DateTime.UtcNow.ToString("o"); try { Save(path, record); } catch {} }
     }
+    /// <summary>
+    /// SessionWatcher.exe's entry: the arguments are those Launch passes, pid, start ticks and the
+    /// Base64 UTF-8 folder.
+    /// </summary>
+    public static void Main(string[] args){Watch(int.Parse(args[0]),long.Parse(args[1]),Encoding.UTF8.GetString(Convert.FromBase64String(args[2])));}
     public static void Launch(Process game,string folder){
         Assembly self=Assembly.GetExecutingAssembly();byte[] data;
         using(Stream stream=self.GetManifestResourceStream("SessionWatcher.exe")){if(stream==null)throw new IOException("Watcher missing");using(MemoryStream copy=new MemoryStream()){stream.CopyTo(copy);data=copy.ToArray();}}

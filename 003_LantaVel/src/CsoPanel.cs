@@ -22,6 +22,7 @@ using Forms = System.Windows.Forms;
 using IO = System.IO;
 using Path = System.IO.Path;
 using Task = System.Threading.Tasks.Task;
+using GCLauncher;
 
 namespace LantaVel
 {
