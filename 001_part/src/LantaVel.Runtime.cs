@@ -409,15 +409,15 @@ public static class HostDiagnostics
                         offset = 0;
                     // At most the last 262144 bytes are read. When the read starts mid-file, the
                     // first partial line is skipped (see below) and the status becomes "tailOnly".
-                    if (stream.Length - offset > 262144) { offset = stream.Length - 262144; tail = true; }
+                    bool tailed = stream.Length - offset > 262144;
+                    if (tailed) { offset = stream.Length - 262144; tail = true; }
                     stream.Position = offset;
                     using (StreamReader reader = new StreamReader(stream, Encoding.Default, true, 4096))
                     {
-                        // After jumping into the middle of the file, the first ReadLine usually
-                        // returns a line fragment, so it is discarded. The tail flag is never
-                        // reset, so it also applies to every later file in Names once any one file
-                        // was tailed.
-                        if (tail) reader.ReadLine();
+                        // After jumping into the middle of this file, the first ReadLine usually
+                        // returns a line fragment, so it is discarded; files read from their start
+                        // keep their first line.
+                        if (tailed) reader.ReadLine();
                         string value;
                         while ((value = reader.ReadLine()) != null)
                         {

@@ -356,6 +356,7 @@ public static class RuntimeSupport
         panel.Children.Add(new TextBlock { Text = "登入器會自動檢查 CSO 所需的 32 位元執行階段；缺少時才下載 AIO 到遊戲資料夾的 _Runtime 內。按開始遊戲時可確認安裝，並顯示 Windows 管理員權限提示。\n\n這是執行階段修復方式；無法保證解決所有連線或閃退問題。", TextWrapping = TextWrapping.Wrap, LineHeight = 23 });
         panel.Children.Add(ActionButton("① 自動檢查／下載並安裝 Visual C++", delegate { var vcpanel = currentPanel == null ? null : currentPanel.Target; if (Installed()) MessageBox.Show(w, "執行階段檔案已齊全，本次略過下載。若仍閃退，請回報啟動診斷檔。"); else if (vcpanel != null) Ready(vcpanel); else MessageBox.Show(w, "請回到 CSO 的進階設定後再試。"); }));
         panel.Children.Add(ActionButton("TechPowerUp 原始下載頁（手動修復）", delegate { Process.Start(new ProcessStartInfo(DownloadUrl) { UseShellExecute = true }); }));
+        panel.Children.Add(ActionButton("② 手動安裝已解壓的 AIO 套件（install_all.bat）", delegate { RunInstaller(w); }));
         panel.Children.Add(ActionButton("③ 開啟啟動診斷資料夾", delegate { Directory.CreateDirectory(LogDirectory); Process.Start(new ProcessStartInfo("explorer.exe", "\"" + LogDirectory + "\"") { UseShellExecute = true }); }));
         panel.Children.Add(ActionButton("④ 自動檢查並送出診斷", delegate
         {

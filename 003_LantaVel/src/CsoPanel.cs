@@ -94,6 +94,7 @@ namespace LantaVel
                 StatusText.Text = "介面預覽";
                 HintText.Text = "經典版主視覺";
                 RefreshPlayButton();
+                await SnapIfRequested();
             }
             else
             {

@@ -52,13 +52,14 @@ internal static class Program
             gc = Resource("GrandChaseOriginal.exe");
             cso = Resource("CydaNoIntegration.dll");
             Resource("InstallerUI.dll").GetType("InstallerUI").GetMethod("Initialize").Invoke(null, null);
-            // Each entry is flag, type name under LantaVel, method name; the argument
+            cso.GetType("LantaVel.Updater").GetMethod("CleanupOldLauncher").Invoke(null, null);
+            // Each entry is flag, full type name in the gc or cso assembly, method name; the argument
             // after the flag is passed on, or an empty string when the flag is last, and the
             // method's int becomes the exit code.
-            foreach (var request in new[] { new[] { "--cso-zt-setup", "ZeroTier", "RunElevatedSetup" }, new[] { "--cso-fw-setup", "Firewall", "RunElevatedSetup" } })
+            foreach (var request in new[] { new[] { "--zt-setup", "GCLauncher.ZeroTier", "RunElevatedSetup" }, new[] { "--cso-fw-setup", "LantaVel.Firewall", "RunElevatedSetup" } })
             {
                 int i = Array.IndexOf(args, request[0]);
-                if (i >= 0) return (int)cso.GetType("LantaVel." + request[1]).GetMethod(request[2], BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static).Invoke(null, new object[] { i + 1 < args.Length ? args[i + 1] : "" });
+                if (i >= 0) return (int)(gc.GetType(request[1]) ?? cso.GetType(request[1])).GetMethod(request[2], BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static).Invoke(null, new object[] { i + 1 < args.Length ? args[i + 1] : "" });
             }
 
             // Registered before either Run call so the hook sees the launcher's main window on its
