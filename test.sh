@@ -18,5 +18,8 @@ done
 # Mono's registry and local application data go to a temporary folder, removed afterwards.
 TMP_HOME="$(mktemp -d)"
 trap 'rm -rf "$TMP_HOME"' EXIT
-export MONO_IOMAP=all MONO_REGISTRY_PATH="$TMP_HOME/registry" XDG_DATA_HOME="$TMP_HOME/data" XDG_CONFIG_HOME="$TMP_HOME/config"
-mono "$PKG/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" "$OUT/Tests.dll" -noshadow -parallel none "$@"
+export MONO_IOMAP=all LAUNCHER_SERVER=127.0.0.1 MONO_REGISTRY_PATH="$TMP_HOME/registry" XDG_DATA_HOME="$TMP_HOME/data" XDG_CONFIG_HOME="$TMP_HOME/config"
+# The runner is copied beside the tests and runs them in its own AppDomain, so the code under test
+# sees an entry assembly and its base folder is the test output.
+cp "$PKG/xunit.runner.console/2.9.3/tools/net48/"* "$OUT/"
+mono "$OUT/xunit.console.exe" "$OUT/Tests.dll" -noshadow -appdomains denied -parallel none "$@"

@@ -57,7 +57,7 @@ public static class CoreRepair {
         if (Missing(folder).Length != 0) throw new IOException("必要檔案仍然缺少");
     }
     private static byte[] Download(string name) {
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://203.0.113.10:30055/files/CydaNo/" + Uri.EscapeDataString(name));
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://" + RuntimeSupport.Server + ":30055/files/CydaNo/" + Uri.EscapeDataString(name));
         request.Proxy = null; request.Timeout = 20000; request.ReadWriteTimeout = 20000;
         using (WebResponse response = request.GetResponse()) using (Stream input = response.GetResponseStream()) using (MemoryStream output = new MemoryStream()) {
             byte[] buffer = new byte[65536]; int read;

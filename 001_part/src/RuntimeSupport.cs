@@ -26,6 +26,8 @@ public static class RuntimeSupport
     public static string LastGameExe = "";
     static bool repairing;
     static WeakReference currentPanel;
+    /// <summary>內網更新伺服器位址：環境變數 LAUNCHER_SERVER，未設定時用 203.0.113.10。</summary>
+    internal static readonly string Server = Environment.GetEnvironmentVariable("LAUNCHER_SERVER") ?? "203.0.113.10";
 
     // ---------------- 啟動器自我更新 ----------------
 
@@ -37,7 +39,7 @@ public static class RuntimeSupport
         Version running = Assembly.GetEntryAssembly().GetName().Version;
         // 內網先試；公開清單兜底。
         string[,] sources = {
-            {"http://203.0.113.10:30055/manifest.txt", "http://203.0.113.10:30055/files/CydaNo.exe"},
+            {"http://" + Server + ":30055/manifest.txt", "http://" + Server + ":30055/files/CydaNo.exe"},
             {"https://launcher.example/download/launcher-manifest.txt", "https://launcher.example/download/CydaNo.exe"},
         };
         for (int s = 0; s < sources.GetLength(0); s++)

@@ -6,6 +6,9 @@ namespace GCLauncher;
 internal static class ServerInfo
 {
     public const string Ip = "10.147.233.1";
+
+    /// <summary>連線與下載用的伺服器位址：環境變數 LAUNCHER_SERVER，未設定時就是 Ip。</summary>
+    public static readonly string Host = System.Environment.GetEnvironmentVariable("LAUNCHER_SERVER") ?? Ip;
     public const int Port = 9501;
     public const int S2Port = 12501;
 

@@ -16,7 +16,7 @@ namespace GCLauncher
         public const int DownloadPort = 9556;   // 檔案下載
         public const int CenterPort   = 9503;   // 遊戲登入
 
-        const string Server = "10.147.233.1";
+        static readonly string Server = ServerInfo.Host;
         static string BaseUrl => string.Format("http://{0}:{1}/", Server, DownloadPort);
         const string FolderName     = "TestServer";
         const string GameFolderName = "GrandChaseDragon";

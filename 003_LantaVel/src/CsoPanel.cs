@@ -379,7 +379,7 @@ namespace LantaVel
             try
             {
                 using var client = new TcpClient();
-                var connect = client.ConnectAsync("10.147.233.1", 30002);
+                var connect = client.ConnectAsync(Updater.Server, 30002);
                 // The connect attempt is capped at 2.5 seconds. If the delay wins, the pending
                 // connect is abandoned and disposed with the client, and online stays false. The
                 // measured ping therefore includes the connect time, up to about 2500 ms.
@@ -606,7 +606,7 @@ namespace LantaVel
             try
             {
                 game = Process.Start(HostDiagnostics.Prepare(new ProcessStartInfo(exe,
-                    "-ip 10.147.233.1 -port 30002 -lang tw " +
+                    "-ip " + Updater.Server + " -port 30002 -lang tw " +
                     "--legacy-cbox-status-test --basic-rank-test --bot-menu-test --normal-bot-test --normal-bot-server-namespace")
                 { WorkingDirectory = dir, UseShellExecute = true }));
                 RuntimeSupport.Observe(game);

@@ -42,9 +42,12 @@ namespace LantaVel
 
         public static bool AllowHostGameInstall;
 
+        // The game server's address: the LAUNCHER_SERVER environment variable, or 10.147.233.1.
+        internal static readonly string Server = Environment.GetEnvironmentVariable("LAUNCHER_SERVER") ?? "10.147.233.1";
+
         private static string BaseUrl
         {
-            get { return string.Format("http://{0}:{1}/", "10.147.233.1", 30055); }
+            get { return string.Format("http://{0}:{1}/", Server, 30055); }
         }
 
         private static string BaseDir
