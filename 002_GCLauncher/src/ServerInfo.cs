@@ -14,6 +14,11 @@ internal static class ServerInfo
 
     public const int UpdatePort = 9555;
 
+    /// <summary>
+    /// main.exe 的第一個參數（正式版與測試服的啟動都用它）。沒有任何檔案寫出它的值，部署時要填入。
+    /// </summary>
+    public const string ServiceArg = "SERVICE_ARG";
+
     /// <summary>網站與社群連結。</summary>
     public const string WebsiteUrl = "https://www.gameserver.example/";
     public const string DiscordUrl = "https://discord.gg/INVITE_CODE";

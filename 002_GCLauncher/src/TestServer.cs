@@ -32,7 +32,7 @@ namespace GCLauncher
         const long LinkMinBytes = 4L * 1024 * 1024;
 
         // path|size|mtime|md5 的速查表，同大小+同修改時間就跳過 MD5
-        static readonly Dictionary<string, (long len, long mtime, string md5)> cache = new Dictionary<string, (long, long, string)>(StringComparer.OrdinalIgnoreCase);
+        internal static readonly Dictionary<string, (long len, long mtime, string md5)> cache = new Dictionary<string, (long, long, string)>(StringComparer.OrdinalIgnoreCase);
         static string CachePath       => Path.Combine(Root, "launcher.cache");
 
         // ---- 儲存的密碼 ----
@@ -69,7 +69,15 @@ namespace GCLauncher
         public static async Task<List<Entry>> ManifestAsync(string pw)
         {
             var enc = Encoding.UTF8;
-            var s = enc.GetString(await GetBytesAsync(BaseUrl + "t/" + Uri.EscapeDataString(pw) + "/manifest.txt", 60000));
+            var list = ParseManifest(enc.GetString(await GetBytesAsync(BaseUrl + "t/" + Uri.EscapeDataString(pw) + "/manifest.txt", 60000)));
+            // 清單過少代表下載被中途截斷
+            if (list.Count < 50) throw new System.IO.IOException("測試服清單不完整，請稍後再試");
+            return list;
+        }
+
+        // 清單每行 path|size|md5[|once]；正式版更新（Updater.RunAsync）用同一套規則
+        internal static List<Entry> ParseManifest(string s)
+        {
             var list = new List<Entry>();
             foreach (string raw in s.Split('\n'))
             {
@@ -90,13 +98,11 @@ namespace GCLauncher
                                          Once = p.Length == 4 && p[3] == "once" });
                 }
             }
-            // 清單過少代表下載被中途截斷
-            if (list.Count < 50) throw new System.IO.IOException("測試服清單不完整，請稍後再試");
             return list;
         }
 
         // 跟正式版對位的本機位置：客戶端資料在 GrandChaseDragon，其餘在更新根目錄
-        static string ProductionPath(LauncherConfig cfg, string rel)
+        internal static string ProductionPath(LauncherConfig cfg, string rel)
         {
             const string dataPrefix = GameFolderName + "\\";
             if (rel.StartsWith(dataPrefix, StringComparison.OrdinalIgnoreCase))
@@ -201,7 +207,7 @@ namespace GCLauncher
             return result;
         }
 
-        static void LoadCache(string file)
+        internal static void LoadCache(string file)
         {
             try
             {
@@ -216,20 +222,23 @@ namespace GCLauncher
             catch { }
         }
 
-        static void SaveCache()
+        static void SaveCache() => SaveCache(CachePath, true);
+
+        // testFiles：true 只存測試服資料夾裡的檔案，false 只存其餘（正式版）的檔案
+        internal static void SaveCache(string file, bool testFiles)
         {
             try
             {
                 string root = Path.GetFullPath(Root);
-                File.WriteAllLines(CachePath, cache
-                    .Where(c => c.Key.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                File.WriteAllLines(file, cache
+                    .Where(c => c.Key.StartsWith(root, StringComparison.OrdinalIgnoreCase) == testFiles)
                     .Select(c => c.Key + "|" + c.Value.len + "|" + c.Value.mtime + "|" + c.Value.md5), Encoding.UTF8);
             }
             catch { }
         }
 
         // 大小相同時，速查表中大小與修改時間皆符合就直接比對 MD5，否則重新計算
-        static bool SameFile(string path, Entry e)
+        internal static bool SameFile(string path, Entry e)
         {
             try
             {
@@ -260,7 +269,7 @@ namespace GCLauncher
 
         // ---- HTTP ----
 
-        static async Task<byte[]> GetBytesAsync(string url, int timeoutMs)
+        internal static async Task<byte[]> GetBytesAsync(string url, int timeoutMs)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs; req.Proxy = null;
@@ -271,7 +280,7 @@ namespace GCLauncher
             using (var ms = new MemoryStream()) { await s.CopyToAsync(ms); return ms.ToArray(); }
         }
 
-        static async Task DownloadAsync(string url, string dest, Action<long> onBytes)
+        internal static async Task DownloadAsync(string url, string dest, Action<long> onBytes)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = 10000; req.ReadWriteTimeout = 30000; req.Proxy = null;
