@@ -22,4 +22,10 @@ export MONO_IOMAP=all LAUNCHER_SERVER=127.0.0.1 MONO_REGISTRY_PATH="$TMP_HOME/re
 # The runner is copied beside the tests and runs them in its own AppDomain, so the code under test
 # sees an entry assembly and its base folder is the test output.
 cp "$PKG/xunit.runner.console/2.9.3/tools/net48/"* "$OUT/"
-mono "$OUT/xunit.console.exe" "$OUT/Tests.dll" -noshadow -appdomains denied -parallel none "$@"
+status=0
+mono "$OUT/xunit.console.exe" "$OUT/Tests.dll" -noshadow -appdomains denied -parallel none "$@" | tee "$TMP_HOME/run.log" || status=$?
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$TMP_HOME/run.log" |
+    while read -r total errors failed skipped; do
+        echo "$((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"
+    done
+exit $status
