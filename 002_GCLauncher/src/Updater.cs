@@ -48,7 +48,6 @@ internal static class Updater
                 if (e.Once && File.Exists(local)) continue;   // 只寫入一次的檔案，已存在就不覆蓋
                 if (!TestServer.SameFile(local, e)) pending.Add((e, local));
             }
-            TestServer.SaveCache(cacheFile, false);
         });
 
         long total = Math.Max(1, pending.Sum(p => p.e.Size));
