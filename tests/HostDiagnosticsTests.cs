@@ -80,7 +80,8 @@ public class HostDiagnosticsTests : IDisposable
         Assert.Equal("Host_Error: <path>", HostDiagnostics.ErrorDetail("map: Host_Error: C:\\Users\\bob\\maps\\x.bsp missing"));
         Assert.Equal("Host_Error: server <address> from <email>",
             HostDiagnostics.ErrorDetail("Host_Error: server 192.168.1.20:27015 from bob@mail.example"));
-        Assert.DoesNotContain("files.example", HostDiagnostics.ErrorDetail("Host_Error: see http://files.example/a"));
+        Assert.Equal("Host_Error: can't download <url> (404) retry 3",
+            HostDiagnostics.ErrorDetail("Host_Error: can't download http://cdn.example.com/maps/de_dust2.bsp (404) retry 3"));
         Assert.Equal("Sys_Error: ??", HostDiagnostics.ErrorDetail("Sys_Error: 錯誤"));
     }
 }

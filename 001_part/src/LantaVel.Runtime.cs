@@ -336,12 +336,12 @@ public static class HostDiagnostics
         if (index < 0) index = line.IndexOf("Sys_Error", StringComparison.OrdinalIgnoreCase);
         string value = index >= 0 ? line.Substring(index) : line;
         value = Regex.Replace(value, @"[\x00-\x1f\x7f]", " ");
+        value = Regex.Replace(value, @"(?:https?|ftp)://[^\s]+", "<url>", RegexOptions.IgnoreCase);
         // The drive-path match runs to the end of the line, so any text after a path is removed as
         // well.
         value = Regex.Replace(value, @"[A-Za-z]:[/\\][^\r\n]*", "<path>");
         value = Regex.Replace(value, @"\\\\[^\s]+", "<path>");
         value = Regex.Replace(value, @"\b(?:\d{1,3}\.){3}\d{1,3}(?::\d{1,5})?\b", "<address>");
-        value = Regex.Replace(value, @"(?:https?|ftp)://[^\s]+", "<url>", RegexOptions.IgnoreCase);
         value = Regex.Replace(value, @"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}", "<email>");
         value = Regex.Replace(value, @"['"" ]?((?:Users|home)[/\\][^\s]+)", " <path>", RegexOptions.IgnoreCase);
         // This runs after the path and address patterns so they still see the original characters.
