@@ -63,7 +63,20 @@ public class RepairAndSelfUpdateTests : IDisposable
         Assert.Equal(before, LogLines());
     }
 
-    static int LogLines() => Directory.Exists(RuntimeSupport.LogDirectory)
-        ? Directory.GetFiles(RuntimeSupport.LogDirectory).SelectMany(File.ReadAllLines).Count(l => l.Contains("Bootstrap update unavailable"))
+    [Fact]
+    public void SelfUpdateRefusesADownloadWithoutTheLaunchersSignature()
+    {
+        // The runner's own bytes plus one: integrity checks pass and the version is not newer, so
+        // only the signature check refuses it (an IOException in the log); nothing is replaced.
+        var current = Assembly.GetEntryAssembly().Location;
+        Directory.CreateDirectory(Path.Combine(root, "30055", "files"));
+        File.WriteAllBytes(Path.Combine(root, "30055", "files", "CydaNo.exe"), File.ReadAllBytes(current).Concat(new byte[] { 0 }).ToArray());
+        int before = LogLines("Bootstrap update unavailable=IOException");
+        using (UpdateServer.Serve(root)) Assert.False(RuntimeSupport.MaybeUpdate());
+        Assert.Equal(before + 1, LogLines("Bootstrap update unavailable=IOException"));
+    }
+
+    static int LogLines(string text = "Bootstrap update unavailable") => Directory.Exists(RuntimeSupport.LogDirectory)
+        ? Directory.GetFiles(RuntimeSupport.LogDirectory).SelectMany(File.ReadAllLines).Count(l => l.Contains(text))
         : 0;
 }

@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -72,6 +74,9 @@ public static class RuntimeSupport
                     using (FileStream download = File.OpenRead(temp))
                         if (!BitConverter.ToString(sha.ComputeHash(download)).Replace("-", "").Equals(fields[3], StringComparison.OrdinalIgnoreCase))
                             throw new IOException("Launcher SHA256 mismatch");
+                // 清單與檔案走同一條未驗證的連線：新檔還要有 Windows 驗證有效的簽章，且發行者與執行中的登入器相同。
+                string publisher = Publisher(temp);
+                if (publisher == null || publisher != Publisher(current)) throw new IOException("Launcher signature mismatch");
                 if (AssemblyName.GetAssemblyName(temp).Version <= running) { File.Delete(temp); return false; }
                 string old = current + ".old";
                 if (File.Exists(old)) File.Delete(old);
@@ -87,6 +92,46 @@ public static class RuntimeSupport
                 try { string temp = current + ".bootstrap-download"; if (File.Exists(temp)) File.Delete(temp); } catch { }
             }
         return false;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    class WinTrustFileInfo
+    {
+        public int cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo));
+        public IntPtr pcwszFilePath, hFile, pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    class WinTrustData
+    {
+        public int cbStruct = Marshal.SizeOf(typeof(WinTrustData));
+        public IntPtr pPolicyCallbackData, pSIPClientData;
+        public int dwUIChoice = 2, fdwRevocationChecks, dwUnionChoice = 1;   // WTD_UI_NONE、WTD_CHOICE_FILE
+        public IntPtr pFile;
+        public int dwStateAction;
+        public IntPtr hWVTStateData;
+        public string pwszURLReference;
+        public int dwProvFlags, dwUIContext;
+        public IntPtr pSignatureSettings;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, WinTrustData data);
+
+    /// <summary>檔案的 Authenticode 簽章經 Windows 驗證有效時，回傳簽署者（憑證的 Subject）；沒簽、簽章無效或無法驗證時回傳 null。</summary>
+    public static string Publisher(string file)
+    {
+        WinTrustFileInfo info = new WinTrustFileInfo { pcwszFilePath = Marshal.StringToHGlobalUni(file) };
+        IntPtr pointer = Marshal.AllocHGlobal(info.cbStruct);
+        try
+        {
+            Marshal.StructureToPtr(info, pointer, false);
+            // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            if (WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE"), new WinTrustData { pFile = pointer }) != 0) return null;
+            return X509Certificate.CreateFromSignedFile(file).Subject;
+        }
+        catch { return null; }
+        finally { Marshal.FreeHGlobal(pointer); Marshal.FreeHGlobal(info.pcwszFilePath); }
     }
 
 

@@ -88,6 +88,6 @@ public static class SessionTracker {
         // run.
         using(SHA256 sha=SHA256.Create())using(FileStream file=File.OpenRead(watcher))if(BitConverter.ToString(sha.ComputeHash(file)).Replace("-","")!=hash)throw new IOException("Watcher hash mismatch");
         // The folder is passed as Base64 so that spaces and quotes survive the command line.
-        Process.Start(new ProcessStartInfo(watcher,game.Id+" "+game.StartTime.ToUniversalTime().Ticks+" "+Convert.ToBase64String(Encoding.UTF8.GetBytes(folder))){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=directory});
+        using(Process.Start(new ProcessStartInfo(watcher,game.Id+" "+game.StartTime.ToUniversalTime().Ticks+" "+Convert.ToBase64String(Encoding.UTF8.GetBytes(folder))){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=directory})){}
     }
 }
