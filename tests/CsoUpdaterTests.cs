@@ -63,6 +63,20 @@ public class CsoUpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task UpdateFetchesTheLauncherButKeepsItWithoutItsPublishersSignature()
+    {
+        // The launcher sits at the root beside the game folder; here the running exe is the runner.
+        var self = System.Reflection.Assembly.GetEntryAssembly().Location;
+        long size = new FileInfo(self).Length;
+        Served(Path.GetFileName(self), "unsigned launcher");
+        UpdateResult result;
+        using (UpdateServer.Serve(root)) result = await Updater.RunAsync(null);
+        Assert.Equal("登入器 更新失敗：登入器的數位簽章驗證失敗", result.Error);
+        Assert.False(result.LauncherReplaced);
+        Assert.Equal(size, new FileInfo(self).Length);
+    }
+
+    [Fact]
     public async Task UpdateWithoutAServerRunsOffline()
     {
         var result = await Updater.RunAsync(null);

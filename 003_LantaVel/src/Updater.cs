@@ -191,8 +191,9 @@ namespace LantaVel
             if (IsServerHost() && !AllowHostGameInstall)
                 entries = entries.Where(e => IsSelf(LocalPathFor(root, gameDir, e.Path))).ToList();
 
-            // The manifest carries the whole client tree; only files under "CydaNo\" are taken.
-            entries = entries.Where(e =>
+            // The manifest carries the whole client tree; only files under "CydaNo\" and the launcher
+            // itself are taken.
+            entries = entries.Where(e => IsSelf(LocalPathFor(root, gameDir, e.Path)) ||
                 e.Path.StartsWith(GameFolderName + "\\", StringComparison.OrdinalIgnoreCase)).ToList();
 
             var pending = new List<Tuple<Entry, string>>();
@@ -227,6 +228,7 @@ namespace LantaVel
                 string name = isSelf ? "登入器" : Path.GetFileName(entry.Path);
                 string temp = local + ".download";
                 long before = done;
+                bool replacing = false;   // set once the download is verified and the local file is being replaced
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(local));
@@ -246,6 +248,12 @@ namespace LantaVel
                     if (!SameFile(temp, entry)) throw new IOException("下載的檔案不完整");
                     if (isSelf)
                     {
+                        // The manifest and the file come over the same unauthenticated connection, so the
+                        // new launcher must also carry a signature that Windows verifies, from the running
+                        // launcher's publisher.
+                        string publisher = RuntimeSupport.Publisher(temp);
+                        if (publisher == null || publisher != RuntimeSupport.Publisher(local)) throw new IOException("登入器的數位簽章驗證失敗");
+                        replacing = true;
                         File.Delete(local + ".old");
                         File.Move(local, local + ".old");
                         File.Move(temp, local);
@@ -253,6 +261,7 @@ namespace LantaVel
                     }
                     else
                     {
+                        replacing = true;
                         if (File.Exists(local)) File.Delete(local);
                         File.Move(temp, local);
                         lock (cache)
@@ -264,7 +273,7 @@ namespace LantaVel
                 catch (Exception ex)
                 {
                     try { File.Delete(temp); } catch { }
-                    result.Error = ex is UnauthorizedAccessException || (ex is IOException && File.Exists(local))
+                    result.Error = ex is UnauthorizedAccessException || (ex is IOException && replacing && File.Exists(local))
                         ? name + " 正在使用中，請關閉遊戲後重開登入器"
                         : name + " 更新失敗：" + ex.Message;
                     return result;
