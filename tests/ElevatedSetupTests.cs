@@ -12,6 +12,14 @@ public class ElevatedSetupTests
     }
 
     [Fact]
+    public void NetworkSetupInstallsOnlyAPackageSignedByZeroTier()
+    {
+        var msi = Path.GetTempFileName();
+        try { Assert.Equal(ZeroTier.ExitInstallFailed, ZeroTier.RunElevatedSetup(msi)); }
+        finally { File.Delete(msi); }
+    }
+
+    [Fact]
     public void NetworkSetupCodesBecomeMessages()
     {
         Assert.Equal("連線元件安裝失敗：有其他程式正在安裝，請稍後再試（錯誤碼 1618）", ZeroTier.ExitCodeMessage(ZeroTier.MsiFailedBase + 1618));

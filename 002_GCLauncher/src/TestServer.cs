@@ -7,6 +7,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace GCLauncher
@@ -175,6 +176,7 @@ namespace GCLauncher
                 string temp = local + ".download";   // 下載失敗時直接刪掉，不污染正式檔
                 long before = done;
                 string name = Path.GetFileName(e.Path);
+                bool replacing = false;   // 下載並驗證完、開始取代本機檔案之後才可能是被遊戲占用
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(local));
@@ -184,6 +186,7 @@ namespace GCLauncher
                         progress?.Report((string.Format("下載 {0}（{1}/{2}）", name, i + 1, pending.Count),
                                           0.3 + 0.7 * (before + b) / total)));
                     if (!SameFile(temp, e)) throw new IOException("下載的檔案不完整");
+                    replacing = true;
                     if (File.Exists(local)) File.Delete(local);
                     File.Move(temp, local);
                     var inf = new FileInfo(local);
@@ -194,7 +197,7 @@ namespace GCLauncher
                 {
                     try { File.Delete(temp); } catch { }
                     result.Error = IsForbidden(ex) ? "測試服密碼已更換，請重新輸入"
-                        : ex is UnauthorizedAccessException || ex is IOException && File.Exists(local)
+                        : ex is UnauthorizedAccessException || ex is IOException && replacing && File.Exists(local)
                             ? name + " 正在使用中，請先關閉測試服遊戲"
                             : name + " 下載失敗：" + ex.Message;
                     SaveCache();
@@ -284,6 +287,9 @@ namespace GCLauncher
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = 10000; req.ReadWriteTimeout = 30000; req.Proxy = null;
+            // 非同步請求不套用上面兩個逾時：改由 watchdog 逾時中止請求
+            using (var watchdog = new CancellationTokenSource(req.Timeout))
+            using (watchdog.Token.Register(req.Abort))
             using (var resp = (HttpWebResponse)await req.GetResponseAsync())
             using (var s = resp.GetResponseStream())
             using (var fs = new FileStream(dest, FileMode.Create, FileAccess.Write))
@@ -291,8 +297,10 @@ namespace GCLauncher
                 var buf = new byte[81920];
                 long got = 0, last = 0;
                 int n;
+                watchdog.CancelAfter(req.ReadWriteTimeout);
                 while ((n = await s.ReadAsync(buf, 0, buf.Length)) > 0)
                 {
+                    watchdog.CancelAfter(req.ReadWriteTimeout);
                     await fs.WriteAsync(buf, 0, n);
                     got += n;
                     if (got - last > 512 * 1024) { last = got; onBytes(got); }

@@ -58,6 +58,7 @@ internal static class Updater
             string temp = local + ".download";
             string name = Path.GetFileName(e.Path);
             long before = done;
+            bool replacing = false;   // 下載並驗證完、開始取代本機檔案之後才可能是被遊戲占用
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(local));
@@ -68,6 +69,7 @@ internal static class Updater
                         Fraction = (double)(before + b) / total, DoneBytes = before + b, TotalBytes = total
                     }));
                 if (!TestServer.SameFile(temp, e)) throw new IOException("下載的檔案不完整");
+                replacing = true;
                 if (File.Exists(local)) File.Delete(local);
                 File.Move(temp, local);
                 var inf = new FileInfo(local);
@@ -77,7 +79,7 @@ internal static class Updater
             catch (Exception ex)
             {
                 try { File.Delete(temp); } catch { }
-                result.Error = ex is UnauthorizedAccessException || ex is IOException && File.Exists(local)
+                result.Error = ex is UnauthorizedAccessException || ex is IOException && replacing && File.Exists(local)
                     ? name + " 正在使用中，請先關閉遊戲"
                     : name + " 下載失敗：" + ex.Message;
                 break;

@@ -52,9 +52,10 @@ internal static class VersionSetup
 
     /// <summary>
     /// GetFullPath resolves relative parts and throws on malformed input; trimming the trailing
-    /// backslash makes "C:\X\" compare equal to "C:\X". A drive root like "D:\" becomes "D:".
+    /// backslash makes "C:\X\" compare equal to "C:\X". A drive root like "D:\" keeps its backslash,
+    /// since "D:" would mean that drive's current folder.
     /// </summary>
-    private static string Norm(string p) => Path.GetFullPath(p).TrimEnd('\\');
+    private static string Norm(string p) => Path.GetFullPath(p) is var f && f == Path.GetPathRoot(f) ? f : f.TrimEnd('\\');
 
     private static string SizeText(GameVersion v) => v == GameVersion.S2 ? "約 1.6 GB" : "約 5 GB";
 

@@ -170,10 +170,12 @@ public static class ZeroTier
         // 固定網址：ZeroTier 不改檔名也不換網址，靜默安裝是它的標準用法。
         var url = IsOldWindows ? ServerInfo.ZtMsiUrlLegacy : ServerInfo.ZtMsiUrl;
 
-        // Timeout 管連線，ReadWriteTimeout 管收到一半斷線。
+        // Timeout 管連線，ReadWriteTimeout 管收到一半斷線；非同步請求不會套用它們，改由 watchdog 逾時中止請求。
         var req = (HttpWebRequest)WebRequest.Create(url);
         req.Timeout = 15000;
         req.ReadWriteTimeout = 30000;
+        using var watchdog = new CancellationTokenSource(req.Timeout);
+        using var abort = watchdog.Token.Register(req.Abort);
 
         var resp = await req.GetResponseAsync();
         using (var http = (HttpWebResponse)resp)
@@ -187,8 +189,10 @@ public static class ZeroTier
             var sw = Stopwatch.StartNew();
 
             int n;
+            watchdog.CancelAfter(req.ReadWriteTimeout);
             while ((n = await netStream.ReadAsync(buf, 0, buf.Length)) > 0)
             {
+                watchdog.CancelAfter(req.ReadWriteTimeout);
                 await fs.WriteAsync(buf, 0, n);
                 got += n;
                 // Progress is reported at most about every 100 ms, plus one final report after the
@@ -263,6 +267,13 @@ public static class ZeroTier
         // 1. 先把客戶端裝起來。
         if (!string.IsNullOrEmpty(msiPath) && File.Exists(msiPath))
         {
+            // The installer sits in the user's writable temp folder: it is held open against changes
+            // until msiexec is done, and only a package whose signature Windows verifies as ZeroTier's
+            // is installed.
+            using var held = new FileStream(msiPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            var publisher = RuntimeSupport.Publisher(msiPath);
+            if (publisher == null || publisher.IndexOf("ZeroTier", StringComparison.OrdinalIgnoreCase) < 0)
+                return ExitInstallFailed;
             // The log sits next to the MSI; the retry reuses the same path, so the second run
             // overwrites the first log.
             var log = Path.Combine(Path.GetDirectoryName(msiPath)!, "zt_install.log");

@@ -389,6 +389,9 @@ namespace LantaVel
             req.Timeout = 10000;
             req.ReadWriteTimeout = 30000;
             req.Proxy = null;
+            // Asynchronous requests ignore both timeouts above, so a watchdog aborts the request instead.
+            using (var watchdog = new CancellationTokenSource(req.Timeout))
+            using (watchdog.Token.Register(req.Abort))
             using (var resp = (HttpWebResponse)await req.GetResponseAsync())
             using (var s = resp.GetResponseStream())
             using (var fs = new FileStream(dest, FileMode.Create, FileAccess.Write))
@@ -397,8 +400,10 @@ namespace LantaVel
                 long got = 0;
                 var sw = Stopwatch.StartNew();
                 int n;
+                watchdog.CancelAfter(req.ReadWriteTimeout);
                 while ((n = await s.ReadAsync(buffer, 0, buffer.Length)) > 0)
                 {
+                    watchdog.CancelAfter(req.ReadWriteTimeout);
                     await fs.WriteAsync(buffer, 0, n);
                     got += n;
                     if (sw.ElapsedMilliseconds > 80)
