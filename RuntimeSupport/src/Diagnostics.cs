@@ -190,13 +190,13 @@ public static class CrashDiagnostics
         {
             report["session"] = session;
             object state;
-            object score;
+            object code;
             // The session tracker's view takes precedence over the exit code passed in. If the
             // session state is anything other than "exited" with a recorded code, the report says
             // 0xFFFFFFFF instead.
             report["exitCode"] = session.TryGetValue("state", out state) && Convert.ToString(state) == "exited"
-                && session.TryGetValue("exitCode", out score)
-                ? score
+                && session.TryGetValue("exitCode", out code)
+                ? code
                 : "0xFFFFFFFF";
         }
         return new JavaScriptSerializer().Serialize(report);
@@ -378,7 +378,7 @@ public static class HostDiagnostics
 
     public static Dictionary<string, object> Collect(string folder)
     {
-        Dictionary<string, object> directReport = new Dictionary<string, object> {
+        Dictionary<string, object> report = new Dictionary<string, object> {
             { "status", "notStarted" }, { "collectedAt", DateTime.UtcNow.ToString("o") }, { "events", new List<object>() }
         };
         try
@@ -386,12 +386,12 @@ public static class HostDiagnostics
             string state = State(folder);
             // No state file means Prepare did not run for this folder, so the status stays
             // "notStarted".
-            if (!File.Exists(state)) return directReport;
+            if (!File.Exists(state)) return report;
             Dictionary<string, object> saved = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(state));
-            directReport["startedAt"] = saved["startedAt"];
+            report["startedAt"] = saved["startedAt"];
             Dictionary<string, object> prefixes = (Dictionary<string, object>)saved["prefixes"];
             Dictionary<string, object> offsets = (Dictionary<string, object>)saved["offsets"];
-            List<object> events = (List<object>)directReport["events"];
+            List<object> events = (List<object>)report["events"];
             bool found = false;
             bool tail = false;
             foreach (string name in Names)
@@ -431,10 +431,10 @@ public static class HostDiagnostics
             }
             // "logMissing" means none of the console log locations exist. Any exception, including
             // a malformed state file, yields "unavailable".
-            directReport["status"] = found ? (tail ? "tailOnly" : "ok") : "logMissing";
+            report["status"] = found ? (tail ? "tailOnly" : "ok") : "logMissing";
         }
-        catch { directReport["status"] = "unavailable"; }
-        return directReport;
+        catch { report["status"] = "unavailable"; }
+        return report;
     }
 }
 public static class UpdateSafety

@@ -222,13 +222,12 @@ public static class RuntimeSupport
         try
         {
             if (!PackageValid(directory)) throw new IOException("修復套件驗證失敗，請重新檢查更新。");
-            Action waitForExit = null; var psi = new ProcessStartInfo(Path.Combine(directory, "install_all.bat")) { WorkingDirectory = directory, UseShellExecute = true, Verb = "runas" };
+            var psi = new ProcessStartInfo(Path.Combine(directory, "install_all.bat")) { WorkingDirectory = directory, UseShellExecute = true, Verb = "runas" };
             var process = Process.Start(psi);
             if (process == null) throw new IOException("未能啟動安裝程式。");
             using (process)
             {
-                if (waitForExit == null) waitForExit = process.WaitForExit;
-                await Task.Run(waitForExit);
+                await Task.Run(process.WaitForExit);
                 bool ok = Installed();
                 Log("AIO finished; exitCode=" + process.ExitCode + "; runtimeFilesPresent=" + ok);
                 MessageBox.Show(owner, ok ? "執行階段檢查通過，請再按開始遊戲。" : "安裝程序已結束，但執行階段檢查尚未通過。請查看安裝結果；若要求重開機，請儲存工作後自行重開。", "CydaNo 修復元件");
@@ -401,13 +400,13 @@ public static class RuntimeSupport
         var panel = new StackPanel { Margin = new Thickness(24) };
         panel.Children.Add(new TextBlock { Text = "遊戲無法開啟或啟動後結束", FontSize = 21, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 12) });
         panel.Children.Add(new TextBlock { Text = "登入器會自動檢查 CSO 所需的 32 位元執行階段；缺少時才下載 AIO 到遊戲資料夾的 _Runtime 內。按開始遊戲時可確認安裝，並顯示 Windows 管理員權限提示。\n\n這是執行階段修復方式；無法保證解決所有連線或閃退問題。", TextWrapping = TextWrapping.Wrap, LineHeight = 23 });
-        panel.Children.Add(ActionButton("① 自動檢查／下載並安裝 Visual C++", delegate { var vcpanel = currentPanel == null ? null : currentPanel.Target; if (Installed()) MessageBox.Show(w, "執行階段檔案已齊全，本次略過下載。若仍閃退，請回報啟動診斷檔。"); else if (vcpanel != null) Ready(vcpanel); else MessageBox.Show(w, "請回到 CSO 的進階設定後再試。"); }));
+        panel.Children.Add(ActionButton("① 自動檢查／下載並安裝 Visual C++", delegate { var csoPanel = currentPanel == null ? null : currentPanel.Target; if (Installed()) MessageBox.Show(w, "執行階段檔案已齊全，本次略過下載。若仍閃退，請回報啟動診斷檔。"); else if (csoPanel != null) Ready(csoPanel); else MessageBox.Show(w, "請回到 CSO 的進階設定後再試。"); }));
         panel.Children.Add(ActionButton("TechPowerUp 原始下載頁（手動修復）", delegate { Process.Start(new ProcessStartInfo(DownloadUrl) { UseShellExecute = true }); }));
         panel.Children.Add(ActionButton("② 手動安裝已解壓的 AIO 套件（install_all.bat）", delegate { RunInstaller(w); }));
         panel.Children.Add(ActionButton("③ 開啟啟動診斷資料夾", delegate { Directory.CreateDirectory(LogDirectory); Process.Start(new ProcessStartInfo("explorer.exe", "\"" + LogDirectory + "\"") { UseShellExecute = true }); }));
         panel.Children.Add(ActionButton("④ 自動檢查並送出診斷", delegate
         {
-            var p2 = currentPanel == null ? null : currentPanel.Target; string gameDir = p2 == null ? CrashDiagnostics.LastFolder : GameDir(p2);
+            var csoPanel = currentPanel == null ? null : currentPanel.Target; string gameDir = csoPanel == null ? CrashDiagnostics.LastFolder : GameDir(csoPanel);
             if (string.IsNullOrEmpty(gameDir)) MessageBox.Show(w, "請先選擇遊戲資料夾或按一次開始遊戲。");
             else CrashDiagnostics.OnFailure(gameDir, CrashDiagnostics.LastExitCode, Installed());
         }));
@@ -440,14 +439,12 @@ public static class RuntimeSupport
         owner.IsEnabled = false;
         try
         {
-            Action waitForExit = null;
             var psi = new ProcessStartInfo(file) { WorkingDirectory = Path.GetDirectoryName(file), UseShellExecute = true, Verb = "runas" };
             Process process = Process.Start(psi);
             if (process == null) throw new IOException("未能啟動安裝程式。");
             using (process)
             {
-                if (waitForExit == null) waitForExit = process.WaitForExit;
-                await Task.Run(waitForExit);
+                await Task.Run(process.WaitForExit);
                 Log("AIO script finished; exitCode=" + process.ExitCode + "; package installation not independently verified.");
                 MessageBox.Show(owner, "安裝視窗已結束。請確認套件安裝結果，重新開啟登入器再試。若安裝程式要求重開機，請先儲存工作再自行重開。", "CydaNo 修復元件");
             }
