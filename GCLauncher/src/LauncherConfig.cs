@@ -65,7 +65,7 @@ namespace GCLauncher
         {
             // 若登入器被放在某個已安裝客戶端裡 → 以它為遊戲目錄
             string root = Updater.Root;
-            GameExe = System.IO.Path.Combine(root, "main.exe");
+            GameExe = Path.Combine(root, "main.exe");
             string ourDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
             // The launcher's own folder counts as the game folder only when it holds stage and
             // texture and is not the updater root itself.

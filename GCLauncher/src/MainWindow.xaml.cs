@@ -122,8 +122,8 @@ public partial class MainWindow : Window
         GameText.Text = installed ? "已安裝" : "尚未下載";
         GameText.Foreground = new SolidColorBrush(installed ? Color.FromRgb(94, 224, 160) : Color.FromRgb(255, 176, 92));
 
-        var packs = cfg.Version == GameVersion.S5 ? VoicePacks.All.Where(v => VoicePacks.Available(cfg.GameDir, v.Item1)).ToList() : new List<(string, string)>();
-        VoiceBox.ItemsSource = packs.Select(v => new ComboBoxItem { Content = VoicePacks.NameOf(v.Item1), Tag = v.Item1 }).ToList();
+        var packs = cfg.Version == GameVersion.S5 ? VoicePacks.All.Where(v => VoicePacks.Available(cfg.GameDir, v.Id)).ToList() : new List<(string Id, string Name)>();
+        VoiceBox.ItemsSource = packs.Select(v => new ComboBoxItem { Content = v.Name, Tag = v.Id }).ToList();
         var current = packs.Count > 0 ? VoicePacks.Detect(cfg.GameDir) : null;
         VoiceBox.SelectedItem = VoiceBox.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == current);
         VoiceRow.Visibility = packs.Count > 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -46,11 +46,10 @@ namespace GCLauncher
             try { Directory.CreateDirectory(Root); File.WriteAllText(PasswordFile, pw); } catch { }
         }
 
-        // ---- 1. 狀態檢查（密碼前先問是否開放）----
+        // ---- 狀態檢查（密碼前先問是否開放）----
         public static async Task<string> ClosedReasonAsync()
         {
-            var enc = Encoding.UTF8;
-            var s = enc.GetString(await GetBytesAsync(BaseUrl + "status.txt", 8000)).Trim();
+            var s = Encoding.UTF8.GetString(await GetBytesAsync(BaseUrl + "status.txt", 8000)).Trim();
             if (s == "open") return null;
             int i = s.IndexOf('|');
             return i >= 0 && i + 1 < s.Length ? s.Substring(i + 1) : "測試服目前沒有開放";
@@ -69,10 +68,9 @@ namespace GCLauncher
 
         public static async Task<List<Entry>> ManifestAsync(string pw)
         {
-            var enc = Encoding.UTF8;
-            var list = ParseManifest(enc.GetString(await GetBytesAsync(BaseUrl + "t/" + Uri.EscapeDataString(pw) + "/manifest.txt", 60000)));
+            var list = ParseManifest(Encoding.UTF8.GetString(await GetBytesAsync(BaseUrl + "t/" + Uri.EscapeDataString(pw) + "/manifest.txt", 60000)));
             // 清單過少代表下載被中途截斷
-            if (list.Count < 50) throw new System.IO.IOException("測試服清單不完整，請稍後再試");
+            if (list.Count < 50) throw new IOException("測試服清單不完整，請稍後再試");
             return list;
         }
 
@@ -113,7 +111,7 @@ namespace GCLauncher
             return Path.Combine(Updater.Root, rel);
         }
 
-        // ---- 3. 同步：檢查測試服檔案，必要時下載 ----
+        // ---- 同步：檢查測試服檔案，必要時下載 ----
         public static async Task<SyncResult> SyncAsync(LauncherConfig cfg, string pw,
             List<Entry> entries, IProgress<(string label, double frac)> progress)
         {
@@ -261,7 +259,7 @@ namespace GCLauncher
             catch { return false; }
         }
 
-        // ---- 4. 啟動 ----
+        // ---- 啟動 ----
         public static Process Launch(string serviceArg)
         {
             try { File.Delete(Path.Combine(GameDir, "LoginServerIP.stg")); } catch { }

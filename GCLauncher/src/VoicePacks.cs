@@ -8,7 +8,7 @@ namespace GCLauncher;
 /// </summary>
 public static class VoicePacks
 {
-    public static readonly (string, string)[] All =
+    public static readonly (string Id, string Name)[] All =
         { ("korean", "韓語"), ("english", "英語"), ("portuguese", "巴西葡語") };
 
     /// <summary>預設是韓語。</summary>
@@ -29,19 +29,19 @@ public static class VoicePacks
     // 檔名都一樣，只能靠大小分辨是哪一種；兩邊大小不一樣就絕不能當成已裝好。
     public static string? Detect(string gameDir)
     {
-        foreach (var (v, _) in All)
+        foreach (var (id, _) in All)
         {
-            if (!Available(gameDir, v)) continue;
+            if (!Available(gameDir, id)) continue;
             // The pack is matched only when every sound file exists and has the same byte length
             // as the pack file; the contents are not compared.
             var applied = Files.All(f =>
             {
                 var inUse = new FileInfo(SoundFile(gameDir, f));
-                return inUse.Exists && inUse.Length == new FileInfo(PackFile(gameDir, v, f)).Length;
+                return inUse.Exists && inUse.Length == new FileInfo(PackFile(gameDir, id, f)).Length;
             });
             // Packs are checked in the order of All, so if two packs have the same sizes, the
             // earlier one is reported.
-            if (applied) return v;
+            if (applied) return id;
         }
         return null;
     }
@@ -54,7 +54,7 @@ public static class VoicePacks
     }
 
     /// <summary>
-    /// For an unknown id, the default tuple has a null Item2, so the id itself is returned.
+    /// For an unknown id, the default tuple has a null Name, so the id itself is returned.
     /// </summary>
-    public static string NameOf(string id) => All.FirstOrDefault(v => v.Item1 == id).Item2 ?? id;
+    public static string NameOf(string id) => All.FirstOrDefault(v => v.Id == id).Name ?? id;
 }

@@ -177,8 +177,7 @@ public static class ZeroTier
         using var watchdog = new CancellationTokenSource(req.Timeout);
         using var abort = watchdog.Token.Register(req.Abort);
 
-        var resp = await req.GetResponseAsync();
-        using (var http = (HttpWebResponse)resp)
+        using (var http = (HttpWebResponse)await req.GetResponseAsync())
         {
             using var netStream = http.GetResponseStream()!;
             using var fs = new FileStream(part, FileMode.Create, FileAccess.Write);
@@ -222,15 +221,15 @@ public static class ZeroTier
         var exe = System.Reflection.Assembly.GetEntryAssembly()!.Location;
         // The launcher restarts itself with SetupArg; the runas verb requires UseShellExecute =
         // true.
-        var psi = new System.Diagnostics.ProcessStartInfo(exe, $"{SetupArg} \"{msiPath}\"")
+        var psi = new ProcessStartInfo(exe, $"{SetupArg} \"{msiPath}\"")
         {
             Verb = "runas",
             UseShellExecute = true,
             WorkingDirectory = Path.GetDirectoryName(exe)!
         };
 
-        System.Diagnostics.Process p;
-        try { p = System.Diagnostics.Process.Start(psi)!; }
+        Process p;
+        try { p = Process.Start(psi)!; }
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             throw new ElevationCanceledException();
@@ -347,13 +346,13 @@ public static class ZeroTier
 
     private static int RunMsiexec(string msiPath, string logPath)
     {
-        var psi = new System.Diagnostics.ProcessStartInfo("msiexec.exe",
+        var psi = new ProcessStartInfo("msiexec.exe",
             $"/i \"{msiPath}\" /qn /norestart /l*v \"{logPath}\"")
         {
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        using var p = System.Diagnostics.Process.Start(psi)!;
+        using var p = Process.Start(psi)!;
         p.WaitForExit();
         return p.ExitCode;
     }
