@@ -73,9 +73,9 @@ internal static class Program
             }
             else
             {
-                var prepared = (Application)Activator.CreateInstance(gc.GetType("GCLauncher.App"));
-                prepared.GetType().GetMethod("InitializeComponent").Invoke(prepared, null);
-                prepared.Run();
+                var app = (Application)Activator.CreateInstance(gc.GetType("GCLauncher.App"));
+                app.GetType().GetMethod("InitializeComponent").Invoke(app, null);
+                app.Run();
             }
             return 0;
         }

@@ -27,7 +27,7 @@ using GCLauncher;
 namespace LantaVel
 {
     /// <summary>
-    /// 官方 between 式面板：由登入器視窗承載，設定與訊息保留在本體內顯示。
+    /// 嵌入式面板：由登入器視窗承載，設定與訊息保留在本體內顯示。
     /// </summary>
     public partial class CsoPanel : System.Windows.Controls.UserControl
     {
@@ -576,7 +576,7 @@ namespace LantaVel
             // 裝了其他 VPN 網卡時，遊戲可能帶到虛擬網卡位址，導致進房間無法連線。
             var risky = await Task.Run(ZeroTier.AdaptersBeforeGameIp);
             if (risky.Count > 0)
-                ShowToast("偵測到 " + string.Join("、", risky.Select(a => a.Item1)) + "，若進房間無法連線，請先停用這個 VPN 網卡", true);
+                ShowToast("偵測到 " + string.Join("、", risky.Select(a => a.Name)) + "，若進房間無法連線，請先停用這個 VPN 網卡", true);
 
             // After the user declines once, the flag is saved so the elevation prompt is not shown
             // on every launch.
