@@ -668,7 +668,7 @@ namespace LantaVel
                 }
                 Directory.CreateDirectory(selectedDir);
                 cfg.GameDir = selectedDir;
-                cfg.GameExe = Path.Combine(selectedDir, "cstrike-online.exe");
+                cfg.GameExe = Path.Combine(selectedDir, LauncherConfig.ExeName);
                 cfg.Save();
                 // The override sends the updater's downloads to the chosen folder instead of its
                 // default.
@@ -820,7 +820,7 @@ namespace LantaVel
                 if (dlg.ShowDialog() == Forms.DialogResult.OK)
                 {
                     DirBox.Text = dlg.SelectedPath;
-                    ExeBox.Text = Path.Combine(dlg.SelectedPath, "cstrike-online.exe");
+                    ExeBox.Text = Path.Combine(dlg.SelectedPath, LauncherConfig.ExeName);
                 }
             }
         }
